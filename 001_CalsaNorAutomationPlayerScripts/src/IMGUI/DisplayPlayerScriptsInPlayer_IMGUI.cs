@@ -4,6 +4,9 @@ namespace CalsaNor.Automation.PlayerScripts.IMGUI
 { 
     public partial class DisplayPlayerScriptsInPlayer_IMGUI : MonoBehaviour
     {
+        private Rect showMenuButtonRect;
+        private Rect scrollViewRect;
+
         public DisplayPlayerScriptsInPlayer_IMGUI()
         {
             // Menu button sits at x = 200 * 4 + 300 = 1100, a 100 by 25 strip at the top edge.

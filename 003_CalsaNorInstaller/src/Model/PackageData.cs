@@ -13,14 +13,6 @@ namespace CalsaNor.Installer.Model
 
     // ---------- Linked
 
-    public enum LinkedPackageState
-    {
-        Unknown,
-        LocalAndRemoteSynced,
-        LocalNotPresentOnRemote,
-        RemoteNotPresentLocally
-    }
-    
     public class PackageData_Linked : PackageData_Base
     {
         public PackageData_Local localPackage;

@@ -6,7 +6,7 @@ namespace CalsaNor.Installer.Runtime.Utility
 {
     public static class PathExtensions
     {
-        public static string getPlatformSafeParentFolderPath(string path)
+        public static string getPlatformSafeParentFolderPath(this string path)
         {
             int lastSlash = path.LastIndexOfAny(new char[] { '\\', '/' });
             if (lastSlash != -1)
