@@ -190,24 +190,26 @@ namespace CalsaNor.Installer.Menu.UnityUI
                     installToDeviceButton.interactable = false;
                 }
 
+                // The install and run buttons may be hidden here, as for a build not yet downloaded,
+                // so their labels are looked up among inactive objects too.
                 if (isThisAppInstalledOnQuest)
                 {
-                    installToDeviceButton.GetComponentInChildren<TMP_Text>().text = "Remove from Quest";
+                    installToDeviceButton.GetComponentInChildren<TMP_Text>(true).text = "Remove from Quest";
                     runButton.interactable = true;
                 }
                 else
                 {
-                    installToDeviceButton.GetComponentInChildren<TMP_Text>().text = "Install on Quest";
+                    installToDeviceButton.GetComponentInChildren<TMP_Text>(true).text = "Install on Quest";
                     runButton.interactable = false;
                 }
 
                 if (isThisAppRunningOnQuest)
                 {
-                    runButton.GetComponentInChildren<TMP_Text>().text = "Stop";
+                    runButton.GetComponentInChildren<TMP_Text>(true).text = "Stop";
                 }
                 else
                 {
-                    runButton.GetComponentInChildren<TMP_Text>().text = "Start";
+                    runButton.GetComponentInChildren<TMP_Text>(true).text = "Start";
                 }
             }
         }
