@@ -76,14 +76,7 @@ namespace Installer.Tests
         protected static IEnumerable<GameObject> Shown(GameObject within = null)
         {
             var roots = within == null ? Player.sceneRoots.ToList() : new List<GameObject> { within };
-            foreach (var root in roots.Where(root => root.activeInHierarchy))
-            {
-                yield return root;
-                foreach (Transform child in root.transform)
-                {
-                    foreach (var shown in Shown(child.gameObject)) yield return shown;
-                }
-            }
+            return roots.SelectMany(root => root.GetComponentsInChildren<Transform>()).Select(transform => transform.gameObject);
         }
 
         protected static GameObject Find(string name, GameObject within = null)
