@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using CalsaNor.Installer.Model.Adb;
 using CalsaNor.Installer.UserData;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Installer.Tests
@@ -48,6 +51,24 @@ namespace Installer.Tests
             Click("InstallButton", Row("Android", "1.1.0"));
             Assert.False(onHeadset("installed"));
             Assert.Equal("Install on Quest", buttonLabel("InstallButton"));
+        }
+
+        [Fact]
+        public void InstallAdbUnpacksThePlatformToolsThatThenReachTheHeadset()
+        {
+            Select("Settings");
+            ConsoleScreen.Press(Find("InstallAdbButton").GetComponent<Button>());
+            Assert.Equal("Installing", Text("Label", Find("InstallAdbButton")));
+            Player.RunUntilIdle();
+            Assert.Equal(InstallFolder + "/adb/platform-tools/adb", Find("AdbPath").GetComponent<TMP_InputField>().text);
+            Assert.Equal("Installed", Text("AdbStatus"));
+            Assert.Equal("Install", Text("Label", Find("InstallAdbButton")));
+            Assert.False(Directory.Exists(InstallFolder + "/adb/Compressed"));
+
+            Select("Main");
+            Click("DownloadButton", Row("Android", "1.1.0"));
+            Click("InstallButton", Row("Android", "1.1.0"));
+            Assert.True(onHeadset("installed"));
         }
 
         [Fact]

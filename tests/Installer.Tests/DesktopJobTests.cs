@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using CalsaNor.Installer.CentralService;
 using CalsaNor.Installer.InstallerConfig;
 using CalsaNor.Installer.UserData;
@@ -170,10 +171,20 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void InstallAdbEndsInNotFoundWithoutInternet()
+        public void InstallAdbEndsInNotFoundWhenTheDownloadFails()
         {
             Select("Settings");
-            Click("InstallAdbButton");
+            var proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            try
+            {
+                Click("InstallAdbButton");
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
+
             Assert.Equal("Not found", Text("AdbStatus"));
             Assert.Equal("Install", Text("Label", Find("InstallAdbButton")));
             Assert.Equal(InstallFolder + "/adb/platform-tools/adb", UserSettings.AdbExePath);

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using CalsaNor.Installer.InstallerConfig;
 using CalsaNor.Installer.Menu.UnityUI;
@@ -19,9 +20,9 @@ using Xunit;
 namespace Installer.Tests
 {
     /// <summary>
-    /// Boots the launcher as the host example does, against the build-server stand-in on a free
-    /// port, each test with fresh user data, install folder and headset; clicks go through the
-    /// console screen's input.
+    /// Boots the launcher as the host example does, against the build-server and download-host
+    /// stand-ins on free ports, each test with fresh user data, install folder and headset; clicks go
+    /// through the console screen's input.
     /// </summary>
     public abstract class LauncherTest
     {
@@ -35,20 +36,34 @@ namespace Installer.Tests
         static LauncherTest()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "local"));
-            // Install adb then finds no internet, whatever the machine.
-            Environment.SetEnvironmentVariable("HTTPS_PROXY", "http://127.0.0.1:9");
             Environment.SetEnvironmentVariable("STANDIN_HEADSET_DIR", Headset);
             Application.persistentDataPath = Path.Combine(Temp, "data");
             int port = freePort();
-            var server = Process.Start(new ProcessStartInfo("python3",
-                $"{Stubs}/build-server/serve.py --port {port} --out {Temp}/server") { RedirectStandardOutput = true });
-            server.StandardOutput.ReadLine();
+            var server = start("build-server", port);
+            // Install adb reaches the download host's stand-in as its proxy, and trusts the stand-in's
+            // certificate and no other, in this process alone.
+            int hostPort = freePort();
+            var downloadHost = start("download-host", hostPort);
+            Environment.SetEnvironmentVariable("HTTPS_PROXY", $"http://127.0.0.1:{hostPort}");
+            var certificate = X509CertificateLoader.LoadCertificateFromFile($"{Temp}/download-host/cert.pem");
+#pragma warning disable SYSLIB0014
+            ServicePointManager.ServerCertificateValidationCallback = (sender, presented, chain, errors) => certificate.Equals(presented);
+#pragma warning restore SYSLIB0014
             AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
             {
                 server.Kill();
+                downloadHost.Kill();
                 Directory.Delete(Temp, true);
             };
             ServerURL = $"http://127.0.0.1:{port}";
+        }
+
+        private static Process start(string standIn, int port)
+        {
+            var process = Process.Start(new ProcessStartInfo("python3",
+                $"{Stubs}/{standIn}/serve.py --port {port} --out {Temp}/{standIn}") { RedirectStandardOutput = true });
+            process.StandardOutput.ReadLine();
+            return process;
         }
 
         protected LauncherTest(bool buildScene = true)

@@ -145,7 +145,8 @@ namespace CalsaNor.Installer.Menu.UnityUI.Settings {
 				case RuntimePlatform.LinuxEditor:
 				case RuntimePlatform.LinuxPlayer:
 					downloadURL = "https://dl.google.com/android/repository/platform-tools-latest-linux.zip";
-					uncompressCommand = $"tar -xf '{escapeSingleQuoted(adbCompressedPath)}' -C '{escapeSingleQuoted(adbFolderPath)}'";
+					// GNU tar reads no zip, so Linux unpacks with unzip.
+					uncompressCommand = $"unzip -o '{escapeSingleQuoted(adbCompressedPath)}' -d '{escapeSingleQuoted(adbFolderPath)}'";
 					adbExePath = Path.Combine(adbFolderPath, "platform-tools", "adb" );
 					break;
 				default:
@@ -160,8 +161,8 @@ namespace CalsaNor.Installer.Menu.UnityUI.Settings {
 
 
 			yield return DownloadFile.downloadFile(downloadURL, adbCompressedPath, "adb");
-			// Runs after the download has been awaited, so the archive is on disk before tar reads
-			// it.
+			// Runs after the download has been awaited, so the archive is on disk before it is
+			// unpacked.
 			TerminalRunner.runTerminalCommand(uncompressCommand );
 			// Removes the zip and its folder; the extracted tools sit beside it in the adb folder.
 			Directory.Delete(adbDestinationTempFolderPath, true);
