@@ -8,6 +8,7 @@ the archive's path returns it, any other path 404. A CONNECT to any other host i
 """
 import argparse
 import http.server
+import io
 import os
 import ssl
 import subprocess
@@ -18,14 +19,13 @@ HOST = "dl.google.com"
 ARCHIVE = "/android/repository/platform-tools-latest-linux.zip"
 
 
-def pack(adb, out):
-    path = os.path.join(out, os.path.basename(ARCHIVE))
+def pack(adb):
     entry = zipfile.ZipInfo("platform-tools/adb")
     entry.external_attr = 0o100755 << 16
-    with zipfile.ZipFile(path, "w", zipfile.ZIP_DEFLATED) as archive, open(adb, "rb") as f:
+    packed = io.BytesIO()
+    with zipfile.ZipFile(packed, "w", zipfile.ZIP_DEFLATED) as archive, open(adb, "rb") as f:
         archive.writestr(entry, f.read())
-    with open(path, "rb") as f:
-        return f.read()
+    return packed.getvalue()
 
 
 def certify(out):
@@ -71,7 +71,7 @@ def main():
     args = parser.parse_args()
     os.makedirs(args.out, exist_ok=True)
     server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-    server.archive = pack(args.adb, args.out)
+    server.archive = pack(args.adb)
     server.tls = certify(args.out)
     print(f"Serving https://{HOST}{ARCHIVE} through the proxy http://127.0.0.1:{args.port}, "
           f"certificate {args.out}/cert.pem", flush=True)
