@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
 
@@ -54,6 +54,15 @@ namespace UnityEngine.Networking
                 operation.isDone = true;
             });
             return operation;
+        }
+
+        /// <summary>
+        /// Unity releases its native request and the download handler here; this one holds nothing
+        /// native, so it only drops the handler.
+        /// </summary>
+        public void Dispose()
+        {
+            downloadHandler = null;
         }
     }
 

@@ -54,6 +54,17 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void AFailedAndroidDownloadShowsItsErrorAndRecordsNothing()
+        {
+            ConfigPack.urlsToCheck = new[] { Server(ServerURL + "/missing") };
+            Click("Refresh");
+            Select("Main");
+            Click("DownloadButton", Row("Android", "1.1.0"));
+            Assert.Contains("404", Text("Status", Row("Android", "1.1.0")));
+            Assert.Empty(InstalledAppsList.InstalledAppPaths);
+        }
+
+        [Fact]
         public void InstallAdbUnpacksThePlatformToolsThatThenReachTheHeadset()
         {
             Select("Settings");

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using CalsaNor.Installer.CentralService;
 using CalsaNor.Installer.InstallerConfig;
+using CalsaNor.Installer.Model;
 using CalsaNor.Installer.UserData;
 using UnityEngine;
 using Xunit;
@@ -31,11 +32,33 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void AServerThatFailsPutsItsUrlAndErrorInTheStatusBar()
+        public void AServerThatFailsPutsItsUrlAndErrorInTheStatusBarAndTheOthersStillShow()
         {
-            ConfigPack.urlsToCheck = new[] { Server(ServerURL), new InstallerConfigPack.UrlSpec { availableDownloadsFullURL = "http://127.0.0.1:9/builds.json" } };
+            ConfigPack.urlsToCheck = new InstallerConfigPack.UrlSpec[0];
+            Click("Refresh");
+            ConfigPack.urlsToCheck = new[] { new InstallerConfigPack.UrlSpec { availableDownloadsFullURL = "http://127.0.0.1:9/builds.json" }, Server(ServerURL) };
             Click("Refresh");
             Assert.StartsWith("http://127.0.0.1:9/builds.json: ", Text("StatusBar"));
+            Assert.Equal(new[] { "Beta", "Main", "Settings" }, Channels().Select(Label));
+        }
+
+        [Fact]
+        public void BuildsOfAnUnknownPlatformAreLeftOutAndTheOthersShown()
+        {
+            var served = Path.Combine(Temp, "build-server");
+            File.WriteAllText(served + "/unknown.json", File.ReadAllText(served + "/builds.json").Replace("\"Windows\"", "\"Quest3\""));
+            ConfigPack.urlsToCheck = new[] { new InstallerConfigPack.UrlSpec { clientDownloadRootURL = ServerURL, availableDownloadsFullURL = ServerURL + "/unknown.json" } };
+            Click("Refresh");
+            Assert.Equal("4 Apps found locally on 2 Channels", Text("StatusBar"));
+
+            var folder = Directory.CreateDirectory(InstallFolder + "/Main/9.0.0/Sample_Quest").FullName;
+            File.WriteAllText(folder + "/BuildReport.json", "{\"channelName\":\"Main\",\"productVersion\":\"9.0.0\",\"buildGUID\":\"quest\",\"exePlatformName\":\"Quest3\"}");
+            File.WriteAllText(folder + "/Sample", "");
+            InstalledAppsList.addInstalledAppPath(new InstalledAppSpec { appExePath = folder + "/Sample", buildReportPath = folder + "/BuildReport.json", parentFolderPath = folder });
+            GatherLocalBuilds.gatherLocalBuilds();
+            Player.RunUntilIdle();
+            Select("Main");
+            Assert.Equal(new[] { "Android 1.1.0", "Linux 1.1.0", "Linux 1.0.0" }, Rows());
         }
 
         [Fact]
@@ -188,6 +211,16 @@ namespace Installer.Tests
             Assert.Equal("Not found", Text("AdbStatus"));
             Assert.Equal("Install", Text("Label", Find("InstallAdbButton")));
             Assert.Equal(InstallFolder + "/adb/platform-tools/adb", UserSettings.AdbExePath);
+        }
+
+        [Fact]
+        public void InstallAdbWaitsForAnInstallFolder()
+        {
+            UserSettings.AppInstallFolder = null;
+            Select("Settings");
+            Click("InstallAdbButton");
+            Assert.Equal("Install", Text("Label", Find("InstallAdbButton")));
+            Assert.True(Find("InstallAdbButton").GetComponent<UnityEngine.UI.Button>().interactable);
         }
 
         [Fact]

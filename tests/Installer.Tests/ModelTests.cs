@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using CalsaNor.Installer.CentralService;
 using CalsaNor.Installer.Model;
+using CalsaNor.Installer.Runtime.Utility;
 using CalsaNor.Installer.UserData;
 using UnityEngine;
 using Xunit;
@@ -87,6 +88,31 @@ namespace Installer.Tests
 
             Assert.Equal("kept", Assert.Single(Assert.Single(locals).getPackages()).guid);
             Assert.Equal(new[] { kept }, InstalledAppsList.InstalledAppPaths);
+        }
+
+        [Fact]
+        public void AnAppRegisteredAgainAfterARestartIsListedOnce()
+        {
+            InstalledAppSpec spec() => new InstalledAppSpec { appExePath = "/apps/Sample", buildReportPath = "/apps/BuildReport.json", parentFolderPath = "/apps" };
+            InstalledAppsList.addInstalledAppPath(spec());
+            InstalledAppsList.loadSettings();
+            InstalledAppsList.addInstalledAppPath(spec());
+            Assert.Single(InstalledAppsList.InstalledAppPaths);
+        }
+
+        [Fact]
+        public void AFileNameLosesItsExtensionWithOrWithoutAFolder()
+        {
+            Assert.Equal("Sample", PathExtensions.getPlatformSafeFileNameNoExtension("/apps/Sample.app"));
+            Assert.Equal("Sample", PathExtensions.getPlatformSafeFileNameNoExtension("Sample.app"));
+        }
+
+        [Fact]
+        public void ATerminalCommandNotWaitedForStillHandsOnItsOutput()
+        {
+            var output = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            TerminalRunner.runTerminalCommand("echo ready", (sender, args) => output.Enqueue(args.Data), waitForProcessEnd: false);
+            WaitFor(() => output.Contains("ready"));
         }
     }
 }

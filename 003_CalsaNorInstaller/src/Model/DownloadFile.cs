@@ -26,7 +26,7 @@ namespace CalsaNor.Installer.Model
             }
 
             bool completed = false;
-            WebClient client = new WebClient();
+            using WebClient client = new WebClient();
 
             if (downloadProgressEventHandler != null)
             {
@@ -51,9 +51,9 @@ namespace CalsaNor.Installer.Model
                 }
                 else
                 {
+                    downloadSucceeded = true;
                     if (downloadFinishedEventHandler != null)
                     {
-                        downloadSucceeded = true;
                         downloadFinishedEventHandler(downloadToken, args);
                     }
                 }

@@ -20,8 +20,15 @@ namespace CalsaNor.Installer.Model
             string destinationExePath =
                 PathExtensions.platformSafeCombine(destinationFolderPath, remotePackageData.buildReport.appExeName);
 
+            DownloadFile.DownloadResult downloadResult = new DownloadFile.DownloadResult();
             yield return DownloadFile.downloadFile(remotePackagePath, destinationExePath,
-                downloadToken, downloadProgressEventHandler, downloadCompletedEventHandler);
+                downloadToken, downloadProgressEventHandler, downloadCompletedEventHandler, downloadResult);
+
+            if (!downloadResult.didSucceed)
+            {
+                installCompletedEventHandler?.Invoke(downloadToken);
+                yield break;
+            }
 
             string remoteBuildReportPath = PathExtensions.platformSafeCombine(remotePackageData.domainURL,
                 remotePackageData.remoteBuildReportURLSlug);
@@ -29,7 +36,13 @@ namespace CalsaNor.Installer.Model
                 PathExtensions.platformSafeCombine(destinationFolderPath, "BuildReport.json");
 
             yield return DownloadFile.downloadFile(remoteBuildReportPath, destinationBuildReportPath,
-                downloadToken);
+                downloadToken, downloadProgressEventHandler, null, downloadResult);
+
+            if (!downloadResult.didSucceed)
+            {
+                installCompletedEventHandler?.Invoke(downloadToken);
+                yield break;
+            }
             
             installCompletedEventHandler?.Invoke(downloadToken);
             

@@ -31,8 +31,8 @@ namespace CalsaNor.Installer.Model
                 var incomingString = File.ReadAllText(runtimeBuildReportPath);
                 var runtimeBuildReport = JsonUtility.FromJson<RuntimeBuildReport>(incomingString);
 
-                RunTimeExePlatform runTimeExePlatform =
-                    (RunTimeExePlatform)Enum.Parse(typeof(RunTimeExePlatform), runtimeBuildReport.exePlatformName);
+                // A platform name that is missing or not recognised reads as Unknown.
+                Enum.TryParse(runtimeBuildReport.exePlatformName, out RunTimeExePlatform runTimeExePlatform);
                 
                 var executablePath = installedApp.appExePath;
                 

@@ -22,22 +22,23 @@ namespace CalsaNor.Installer.Model{
 			
 			var allRemotePackages = new List<PackageData_Remote>();
 			var channels = new Dictionary<string, ChannelData_Remote>();
+			string failedServerStatus = null;
 
 			foreach(var nextURLSpec in urlSpecs){
 				CentralEvents.statusUpdate?.Invoke("Getting apps from " + nextURLSpec.clientDownloadRootURL);
 				
-				UnityWebRequest jsonRequest = new UnityWebRequest(nextURLSpec.availableDownloadsFullURL, UnityWebRequest.kHttpVerbGET);
+				using UnityWebRequest jsonRequest = new UnityWebRequest(nextURLSpec.availableDownloadsFullURL, UnityWebRequest.kHttpVerbGET);
 				var handle = new DownloadHandlerBuffer();
 				jsonRequest.downloadHandler = handle;
 				
 				yield return jsonRequest.SendWebRequest();
 				if (jsonRequest.result != UnityWebRequest.Result.Success)
 				{
-					CentralEvents.statusUpdate(jsonRequest.url + ": " + jsonRequest.error);
-					Debug.LogError(jsonRequest.url + ": " + jsonRequest.error);
-					// One failing server ends the whole gather, so remotesReceived is not raised
-					// and no channels from earlier servers are published.
-					yield break;
+					failedServerStatus = jsonRequest.url + ": " + jsonRequest.error;
+					CentralEvents.statusUpdate(failedServerStatus);
+					Debug.LogError(failedServerStatus);
+					// A failing server is skipped, so the builds of the others are still published.
+					continue;
 				}
 
 				string contentString = jsonRequest.downloadHandler.text;
@@ -82,7 +83,8 @@ namespace CalsaNor.Installer.Model{
 				}
 			}
 
-			CentralEvents.statusUpdate?.Invoke($"{allRemotePackages.Count} {(allRemotePackages.Count == 1 ? "App" : "Apps")} " + $"found locally on {channels.Count} {(channels.Count == 1 ? "Channel" : "Channels")}");
+			// A server that failed keeps its error in the status bar in place of the count.
+			CentralEvents.statusUpdate?.Invoke(failedServerStatus ?? $"{allRemotePackages.Count} {(allRemotePackages.Count == 1 ? "App" : "Apps")} " + $"found locally on {channels.Count} {(channels.Count == 1 ? "Channel" : "Channels")}");
 			
 			CentralEvents.remotesReceived?.Invoke(channels.Values.ToArray());
 		}
@@ -90,9 +92,10 @@ namespace CalsaNor.Installer.Model{
 		private static bool shouldMakeAvailable(PackageData_Remote remotePackage){
 			var platform = remotePackage.buildReport.exePlatformName;
 			
-			// Enum.Parse throws on a platform name that is not a RunTimeExePlatform member, which
-			// ends the coroutine.
-			switch (System.Enum.Parse<RunTimeExePlatform>(platform)) {
+			// A platform name that is not a RunTimeExePlatform member reads as Unknown, which is
+			// not made available.
+			System.Enum.TryParse(platform, out RunTimeExePlatform exePlatform);
+			switch (exePlatform) {
 				case RunTimeExePlatform.Windows:
 				case RunTimeExePlatform.WindowsServer:
 					return Application.platform == RuntimePlatform.WindowsPlayer 

@@ -30,7 +30,8 @@ namespace CalsaNor.Installer.UserData
 
         public static void addInstalledAppPath(InstalledAppSpec installedAppSpec)
         {
-            if (!singleInstance.installedAppPaths.Contains(installedAppSpec))
+            // Matched by path, as a spec loaded from the file is never the same object as a new one.
+            if (!singleInstance.installedAppPaths.Exists(appSpec => appSpec.appExePath == installedAppSpec.appExePath))
             {
                 singleInstance.installedAppPaths.Add(installedAppSpec);
                 saveSettings();

@@ -30,9 +30,10 @@ namespace CalsaNor.Installer.Menu.UnityUI
             {
                 AppItemUI_Base newButton;
 
-                // Enum.Parse throws on a platform name it does not recognise. Unknown also throws,
-                // so one bad package stops the rest of the list from being built.
-                switch (Enum.Parse<RunTimeExePlatform>(packageData.buildReport.exePlatformName))
+                // A platform name that is not recognised reads as Unknown, and a package of an
+                // Unknown platform gets no row, so the rest of the list is still built.
+                Enum.TryParse(packageData.buildReport.exePlatformName, out RunTimeExePlatform platform);
+                switch (platform)
                 {
                     case RunTimeExePlatform.Windows:
                     case RunTimeExePlatform.WindowsServer:
@@ -47,7 +48,7 @@ namespace CalsaNor.Installer.Menu.UnityUI
                         break;
                     case RunTimeExePlatform.Unknown:
                     default:
-                        throw new ArgumentOutOfRangeException();
+                        continue;
                 }
 
                 newButton.setPackageData(packageData);

@@ -186,16 +186,18 @@ namespace CalsaNor.Installer.Model.Adb{
 		}
 		
 		private static bool _appIsInstalled;
+		private static string _queriedApplicationIdentifier;
 		public static bool checkIfAppIsInstalled(string applicationIdentifier, TerminalRunner.ErrorHandler errorHandler){
 			
 			if (!isSafeApplicationIdentifier(applicationIdentifier)) return false;
 			
 			if (tryGetADBPath(out string adbExePath)){
 			
-				// pm list packages treats the name as a filter, so any package whose name contains
-				// this identifier also counts as installed.
+				// pm list packages treats the name as a filter, so it also lists any package whose
+				// name contains this identifier; only the line naming it counts.
 				string args = $"shell pm list packages {applicationIdentifier}";
 				_appIsInstalled = false;
+				_queriedApplicationIdentifier = applicationIdentifier;
 				TerminalRunner.runProgram(adbExePath, args, appInstalledStdOut, errorHandler, true,true, false);
 				
 			}
@@ -206,8 +208,8 @@ namespace CalsaNor.Installer.Model.Adb{
 		private static void appInstalledStdOut (object sender, DataReceivedEventArgs args){
 
 			if (String.IsNullOrEmpty(args.Data)) return;
-			// Any non-empty output line counts as installed.
-			_appIsInstalled = true;
+			// pm prints each package as package:<name>, so only the line naming this one counts.
+			if (args.Data == "package:" + _queriedApplicationIdentifier) _appIsInstalled = true;
 		}
 		
 		private static bool _appIsRunning;

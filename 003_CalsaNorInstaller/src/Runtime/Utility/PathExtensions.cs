@@ -48,23 +48,19 @@ namespace CalsaNor.Installer.Runtime.Utility
         public static string getPlatformSafeFileNameNoExtension(string path)
         {
             int lastSlash = path.LastIndexOfAny(new char[] { '\\', '/' });
-            if (lastSlash != -1)
+            // With no slash, lastSlash + 1 is 0, so a bare file name loses its extension too.
+            var noSlash = path.Substring(lastSlash+1);
+            var lastDot = noSlash.LastIndexOf('.');
+            if (lastDot != -1)
             {
-                var noSlash = path.Substring(lastSlash+1);
-                var lastDot = noSlash.LastIndexOf('.');
-                if (lastDot != -1)
-                {
-                    noSlash = noSlash.Substring(0, lastDot);
-                }
-                return noSlash;
+                noSlash = noSlash.Substring(0, lastDot);
             }
-
-            return path;
+            return noSlash;
         }
 
         public static string getPlatformSafePathWithoutRootStub(string fullPath, string rootStubPath)
         {
-            if (fullPath.Contains(rootStubPath))
+            if (fullPath.StartsWith(rootStubPath, System.StringComparison.Ordinal))
             {
                 return fullPath.Substring(rootStubPath.Length);
             }

@@ -83,13 +83,18 @@ namespace CalsaNor.Installer.Runtime.Utility
                 }
             }
 
+            // Without waiting, the handlers stay on, so the callbacks still get the output.
             if (waitForProcessEnd)
             {
                 process.WaitForExit();
-            }
             
-            process.OutputDataReceived -= terminalStdOutReceivedStripInvalidOutput;
-            process.ErrorDataReceived -= terminalDefaultProcessErrorOutReceived;
+                process.OutputDataReceived -= terminalStdOutReceivedStripInvalidOutput;
+                process.ErrorDataReceived -= terminalDefaultProcessErrorOutReceived;
+                if (useProcess == null)
+                {
+                    process.Dispose();
+                }
+            }
         }
 
         private static string homeDirString;
@@ -141,9 +146,6 @@ namespace CalsaNor.Installer.Runtime.Utility
             }
         }
         
-        private static string _programWithArgs;
-        private static ErrorHandler _programStdErrCallback;
-
         public static void runProgram(string programExe, string args, DataReceivedEventHandler stdOutCallback = null, ErrorHandler stdErrCallback = null,
             bool waitForProcessEnd = true, bool hideWindow = true, bool runAsSeparateProcess = false)
         {
@@ -156,13 +158,13 @@ namespace CalsaNor.Installer.Runtime.Utility
             process.StartInfo.RedirectStandardInput = true;
             process.StartInfo.CreateNoWindow = hideWindow;
 
-            _programWithArgs = programExe + " " + args;
+            string programWithArgs = programExe + " " + args;
             if (runAsSeparateProcess)
             {
                 if (Application.platform == RuntimePlatform.LinuxEditor
                     || Application.platform == RuntimePlatform.LinuxPlayer)
                 {
-                    _programWithArgs += " &";
+                    programWithArgs += " &";
                 }
             }
 
@@ -171,8 +173,11 @@ namespace CalsaNor.Installer.Runtime.Utility
                 process.OutputDataReceived += stdOutCallback;
             }
 
-            _programStdErrCallback = stdErrCallback;
-            process.ErrorDataReceived += programDefaultProcessErrorOutReceived;
+            // The callback and command text are this call's own, so a program still running from an
+            // earlier call keeps reporting its errors to its own callback.
+            DataReceivedEventHandler stdErrHandler = (sender, e) =>
+                programDefaultProcessErrorOutReceived(sender, e, stdErrCallback, programWithArgs);
+            process.ErrorDataReceived += stdErrHandler;
 
             process.Start();
 
@@ -188,31 +193,33 @@ namespace CalsaNor.Installer.Runtime.Utility
                     process.OutputDataReceived -= stdOutCallback;
                 }
             
-                process.ErrorDataReceived -= programDefaultProcessErrorOutReceived;
+                process.ErrorDataReceived -= stdErrHandler;
+                process.Dispose();
             }
         }
 
-        private static void programDefaultProcessErrorOutReceived(object sender, DataReceivedEventArgs args)
+        private static void programDefaultProcessErrorOutReceived(object sender, DataReceivedEventArgs args,
+            ErrorHandler programStdErrCallback, string programWithArgs)
         {
             if (string.IsNullOrEmpty(args.Data))
             {
                 return;
             }
 
-            if (_programStdErrCallback != null)
+            if (programStdErrCallback != null)
             {
-                _programStdErrCallback(sender, args, _programWithArgs);
+                programStdErrCallback(sender, args, programWithArgs);
             }
             else
             {
-                Debug.LogError(_programWithArgs ?? "");    
+                Debug.LogError(programWithArgs ?? "");    
                 Debug.LogError(args.Data ?? "");
             }
         }
 
         public static void openFolderInExplorer(string folderPath)
         {
-            Process proc = new Process { StartInfo = { FileName = folderPath, UseShellExecute = true, Verb = "open" } };
+            using Process proc = new Process { StartInfo = { FileName = folderPath, UseShellExecute = true, Verb = "open" } };
             proc.Start();
         }
     }

@@ -108,6 +108,11 @@ namespace CalsaNor.Installer.Menu.UnityUI.Settings {
 		}
 
 		IEnumerator installAdbProcess() {
+			// Nothing is installed before an app install folder is set, so the button stays ready.
+			if( UserSettings.AppInstallFolder == null ) {
+				yield break;
+			}
+
 			installAdbButton.interactable = false;
 			TMP_Text installButtonText = installAdbButton.GetComponentInChildren<TMP_Text>();
 			installButtonText.text = "Installing";
