@@ -23,7 +23,7 @@ namespace CalsaNor.Installer.Model
 
         public T[] getPackages()
         {
-            return packages.OrderByDescending(package => package.buildReport.productVersion).ToList().ToArray(); 
+            return packages.OrderByDescending(package => package.buildReport.productVersion).ToArray(); 
         }
 
         public int Compare(ChannelData<T> x, ChannelData<T> y)

@@ -27,8 +27,7 @@ namespace CalsaNor.Installer.Model
                     continue;
                 }
 
-                var runtimeBuildReportPath = installedApp.buildReportPath;
-                var incomingString = File.ReadAllText(runtimeBuildReportPath);
+                var incomingString = File.ReadAllText(installedApp.buildReportPath);
                 var runtimeBuildReport = JsonUtility.FromJson<RuntimeBuildReport>(incomingString);
 
                 // A platform name that is missing or not recognised reads as Unknown.

@@ -28,8 +28,7 @@ namespace CalsaNor.Installer.Model{
 				CentralEvents.statusUpdate?.Invoke("Getting apps from " + nextURLSpec.clientDownloadRootURL);
 				
 				using UnityWebRequest jsonRequest = new UnityWebRequest(nextURLSpec.availableDownloadsFullURL, UnityWebRequest.kHttpVerbGET);
-				var handle = new DownloadHandlerBuffer();
-				jsonRequest.downloadHandler = handle;
+				jsonRequest.downloadHandler = new DownloadHandlerBuffer();
 				
 				yield return jsonRequest.SendWebRequest();
 				if (jsonRequest.result != UnityWebRequest.Result.Success)
@@ -104,7 +103,7 @@ namespace CalsaNor.Installer.Model{
 				case RunTimeExePlatform.LinuxServer:
 					return Application.platform == RuntimePlatform.LinuxPlayer
 					       || Application.platform == RuntimePlatform.LinuxEditor;
-					case RunTimeExePlatform.MacOS:
+				case RunTimeExePlatform.MacOS:
 				case RunTimeExePlatform.MacOSServer:
 					return Application.platform == RuntimePlatform.OSXPlayer
 					       || Application.platform == RuntimePlatform.OSXEditor;

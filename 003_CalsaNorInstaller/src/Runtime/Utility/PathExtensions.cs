@@ -28,7 +28,7 @@ namespace CalsaNor.Installer.Runtime.Utility
             
             foreach (var additionalPath in additionalPaths)
             {
-                outputPath.Append($"{'/'}{additionalPath}");
+                outputPath.Append('/').Append(additionalPath);
             }
 
             return outputPath.ToString();
