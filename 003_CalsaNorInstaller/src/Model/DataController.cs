@@ -118,11 +118,11 @@ namespace CalsaNor.Installer.Model
                     }
                     //Or Add it to thge linked channel
                     else{
-                        var newlinkedPackage = new PackageData_Linked(remotePackage.buildReport.copy()) {
+                        var newLinkedPackage = new PackageData_Linked(remotePackage.buildReport.copy()) {
                             localPackage = null,
                             remotePackage = remotePackage
                         };
-                        linkedChannel.addPackage(newlinkedPackage);
+                        linkedChannel.addPackage(newLinkedPackage);
                     }
                 }
             }
@@ -237,9 +237,9 @@ namespace CalsaNor.Installer.Model
             singleton.downloadProgressListeners.Remove(buildGuid);
         }
         
-        public static void registerForDownloadComplete(string buildGuid, Action progressUpdate){
+        public static void registerForDownloadComplete(string buildGuid, Action downloadFinishedAction){
         
-            singleton.downloadCompleteListeners[buildGuid] = progressUpdate;
+            singleton.downloadCompleteListeners[buildGuid] = downloadFinishedAction;
         }
 		
         public static void deregisterForDownloadComplete(string buildGuid){

@@ -120,7 +120,7 @@ namespace CalsaNor.Installer.Model
                 PathExtensions.platformSafeCombine(uncompressedDestination,
                 remotePackageData.buildReport.appExeName);
             
-            string buildReportRelativePath =
+            string destinationBuildReportPath =
                 PathExtensions.platformSafeCombine(uncompressedDestination, "BuildReport.json");
 
             installCompletedEventHandler?.Invoke(downloadToken);
@@ -128,7 +128,7 @@ namespace CalsaNor.Installer.Model
             InstalledAppsList.addInstalledAppPath(new InstalledAppSpec()
             {
                 appExePath = exePath,
-                buildReportPath = buildReportRelativePath,
+                buildReportPath = destinationBuildReportPath,
                 parentFolderPath = uncompressedDestination
             });
 
