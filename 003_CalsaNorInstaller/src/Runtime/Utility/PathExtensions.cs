@@ -47,9 +47,7 @@ namespace CalsaNor.Installer.Runtime.Utility
 
         public static string getPlatformSafeFileNameNoExtension(string path)
         {
-            int lastSlash = path.LastIndexOfAny(new char[] { '\\', '/' });
-            // With no slash, lastSlash + 1 is 0, so a bare file name loses its extension too.
-            var noSlash = path.Substring(lastSlash+1);
+            var noSlash = getPlatformSafeFileName(path);
             var lastDot = noSlash.LastIndexOf('.');
             if (lastDot != -1)
             {
